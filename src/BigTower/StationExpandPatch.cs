@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using YummiHarness;
 
 namespace BigTower
 {
