@@ -54,7 +54,8 @@ internal static class GameSession
     internal static string[] PatchedMethods()
     {
         var names = new List<string>();
-        foreach (var method in Harmony.GetAllPatchedMethods()) names.Add(method.DeclaringType.Name + "." + method.Name);
+        foreach (var method in Harmony.GetAllPatchedMethods())
+            if (Harmony.GetPatchInfo(method).Owners.Count > 0) names.Add(method.DeclaringType.Name + "." + method.Name);
         names.Sort();
         return names.ToArray();
     }
