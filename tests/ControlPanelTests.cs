@@ -73,7 +73,7 @@ public class ControlPanelTests
             station.storage = new StationStore[14];
             var inspector = GameUi.Inspector(station);
             Input.mousePosition = OverStorage;
-            var first = new[] { Wheel(inspector, -1f) };
+            var first = Wheel(inspector, -1f);
             StepFrames(10);
             inspector._OnUpdate(); // the same tick still held
             var held = inspector.GetComponentInChildren<UIControlPanelStationStorage>(true).index;
@@ -87,7 +87,7 @@ public class ControlPanelTests
             Input.mousePosition = Elsewhere;
             var offStorage = Wheel(inspector, 1f);
             Input.mousePosition = OverStorage;
-            GameSession.Results["first slots"] = new[] { first[0], held, second, coolingDown, buttonDown, offStorage, Wheel(inspector, 1f) };
+            GameSession.Results["first slots"] = new[] { first, held, second, coolingDown, buttonDown, offStorage, Wheel(inspector, 1f) };
         });
 
         Assert.Equal(new[] { 6, 6, 12, 12, 12, 12, 6 }, results["first slots"]);
