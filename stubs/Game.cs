@@ -104,8 +104,14 @@ public class StationComponent
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateKeepMode() { }
 
+    /// <summary>The needs table's last entry is the warper request: an item taken for it joins the warpers.</summary>
     public void InputItem(int itemId, int index, byte stack, byte inc)
     {
+        if (index == needs.Length - 1)
+        {
+            warperCount += stack;
+            return;
+        }
         storage[index].count += stack;
         storage[index].inc += inc;
     }

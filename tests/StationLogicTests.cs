@@ -82,6 +82,24 @@ public class StationLogicTests
     }
 
     [Fact]
+    public void A_station_short_of_warpers_takes_them_from_its_belt()
+    {
+        var results = GameSession.Run(() =>
+        {
+            var station = Interstellar();
+            station.warperMaxCount = 50;
+            var traffic = Belt(station, 1210);
+            station.UpdateNeeds();
+            station.UpdateInputSlots(traffic);
+            GameSession.Results["warpers"] = station.warperCount;
+            GameSession.Results["input slot"] = new[] { station.slots[0].storageIdx, station.slots[0].counter };
+        });
+
+        Assert.Equal(2, results["warpers"]);
+        Assert.Equal(new[] { 10, 1 }, results["input slot"]);
+    }
+
+    [Fact]
     public void Belt_input_tries_only_slots_the_game_left_idle_and_the_first_window_that_matches()
     {
         var results = GameSession.Run(() =>
