@@ -132,7 +132,7 @@ namespace BigTower
             if (Blocked || LogisticsStationSlotsConflict.IsPresent())
             {
                 Blocked = true;
-                BigTower.Log?.LogError(LogisticsStationSlotsConflict.GetErrorMessage());
+                LogisticsStationSlotsConflict.ShowConflictDialog();
                 return;
             }
 
