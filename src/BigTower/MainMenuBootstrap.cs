@@ -11,7 +11,7 @@ namespace BigTower;
 [HarmonyPatch]
 internal static class MainMenuBootstrap
 {
-    private static BaseUnityPlugin? host;
+    private static BaseUnityPlugin host;
     private static bool preloadHookFired;
 
     internal static void Init(BaseUnityPlugin pluginHost)

@@ -19,7 +19,7 @@ public class BigTower : BaseUnityPlugin
     public const string PLUGIN_NAME = "More station slots (max 8/9, safe 6), kept after uninstall. | 运输塔扩容（max 8/9，safe 6），卸载mod后依旧保留6格";
     public const string PLUGIN_VERSION = "1.2.3";
 
-    internal static new BepInEx.Logging.ManualLogSource Log;
+    internal static BepInEx.Logging.ManualLogSource Log;
     internal static BigTower Instance { get; private set; }
 
     /// <summary>
