@@ -752,7 +752,7 @@ namespace BigTower
 
             messageShown = true;
             BigTower.Log?.LogError(GetErrorMessage());
-            UIMessageBox.Show("BigTower | 运输塔扩容", GetErrorMessage(), Localization.Translate("确定"), 3);
+            UIMessageBox.Show("BigTower | 运输塔扩容", GetErrorMessage(), Localization.Translate("确定"), UIMessageBox.ERROR);
         }
     }
 
