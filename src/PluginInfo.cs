@@ -1,5 +1,3 @@
-using BepInEx;
-
 internal static class PluginInfo
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -337,7 +336,7 @@ public static class ControlPanelStoragePaging
     private static bool MouseOverStorage(UIControlPanelStationInspector inspector, PageState state, UIControlPanelStationStorage[] uis)
     {
         var cam = CameraFor(inspector, state);
-        var screenPoint = (Vector2)Input.mousePosition;
+        Vector2 screenPoint = Input.mousePosition;
         for (int i = 0; i < uis.Length; i++)
         {
             var ui = uis[i];
